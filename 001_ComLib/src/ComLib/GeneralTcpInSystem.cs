@@ -1,0 +1,81 @@
+namespace ComLib
+{
+    public partial class GeneralTcpInSystem : IGeneralTcpInSystem
+    {
+        #region Constants
+        /// <summary>
+        /// A value of -1 is handed to the I/O object as the idle timeout.
+        /// </summary>
+        public const int CONSTIdleTimeoutInSeconds = -1;
+        #endregion
+
+        public int IdleTimeoutInSeconds { set; get; } = CONSTIdleTimeoutInSeconds;
+
+        /// <summary>
+        /// Takes over a socket that the listener has already accepted and registers it for polling
+        /// right away. The connect request is not raised here.
+        /// </summary>
+        public GeneralTcpInSystem(string NameIn, GeneralTcpListenData GeneralTcpListenDataIn)
+        {
+            Name = NameIn;
+            IO = new GeneralTcpInIO(this);
+            IO.Sock = GeneralTcpListenDataIn.AcceptedSock;
+            // This reads the property's default value, because an initializer cannot have run with
+            // a different value yet. Setting the property after construction does not reach the
+            // I/O object.
+            IO.IdleTimeoutInSeconds = IdleTimeoutInSeconds;
+            GeneralIOList.Instance.Add(IO);
+        }
+
+        public virtual void OnScheduling()
+        { }
+
+        public virtual GeneralIOBase.EnumIoReturn OnConnectSuccess(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnConnectFailed(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnReadSuccess(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnReadFailed(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnWriteBefore(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnWriteSuccess(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnWriteFailed(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnCloseSuccess(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        public virtual GeneralIOBase.EnumIoReturn OnCloseFailed(GeneralIOData IOData)
+        {
+            return GeneralIOBase.EnumIoReturn.IO_RETURN_OK;
+        }
+
+        protected GeneralIOBase IO { set; get; }
+        public string Name { private set; get; }
+    }
+}
