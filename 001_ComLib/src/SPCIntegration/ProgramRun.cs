@@ -94,8 +94,9 @@ namespace SPCIntegration
                         }
                         
                         // This blocks until the host has read the reply, so replies are not
-                        // written ahead of the reader.
-                        pipeClient2.WaitForPipeDrain();
+                        // written ahead of the reader. It exists only on Windows.
+                        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                            pipeClient2.WaitForPipeDrain();
                     }
                     SPCTrace.TraceDebug("[CLIENT] receveived nothing");
                 }
