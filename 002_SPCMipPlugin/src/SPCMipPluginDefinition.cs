@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
 using VideoOS.Platform.Background;
-using VideoOS.Platform.ConfigurationItems;
 using VideoOS.Platform.Admin;
 
 using System.Diagnostics;

@@ -75,7 +75,7 @@ namespace SPCPanel
                 string xml = Decode(frame);
                 if (xml == null)
                 {
-                    Console.WriteLine("frame dropped (bad XML_CRC)");
+                    Console.WriteLine("frame dropped (no header or bad XML_CRC)");
                     continue;
                 }
                 WriteFrame(stream, panel.Execute(XElement.Parse(xml)).ToString(SaveOptions.DisableFormatting));
@@ -107,7 +107,7 @@ namespace SPCPanel
 
         /// <summary>
         /// Decrypted layout: FLEXML header, NUL, XML, NUL, padding. Gives the XML, or null when
-        /// its CRC does not match XML_CRC of the header.
+        /// there is no readable header or the CRC does not match its XML_CRC.
         /// </summary>
         private static string Decode(byte[] frame)
         {
@@ -118,9 +118,17 @@ namespace SPCPanel
             {
                 return null;
             }
-            var header = XElement.Parse(Encoding.UTF8.GetString(plain, 0, end1));
             string xml = Encoding.UTF8.GetString(plain, end1 + 1, end2 - end1 - 1);
-            return (string)header.Attribute("XML_CRC") == Crc(xml) ? xml : null;
+            try
+            {
+                // A frame sealed with another key decrypts to bytes that are no header at all.
+                var header = XElement.Parse(Encoding.UTF8.GetString(plain, 0, end1));
+                return (string)header.Attribute("XML_CRC") == Crc(xml) ? xml : null;
+            }
+            catch (System.Xml.XmlException)
+            {
+                return null;
+            }
         }
 
         private static void WriteFrame(Stream stream, string xml)

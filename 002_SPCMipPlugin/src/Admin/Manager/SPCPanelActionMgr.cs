@@ -12,7 +12,6 @@ using VideoOS.Platform.Admin;
 using VideoOS.Platform.RuleAction;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Messaging;
-using VideoOS.Platform.Util;
 using SPCMipPlugin.Utility;
 
 namespace SPCMipPlugin.Admin.Manager
