@@ -404,7 +404,7 @@ namespace SPCMipPlugin.Background
                             int intval = 0;
                             if (mgInputs.TryGetValue(mgId, out intval))
                             {
-                                d.curDoorOpenStatus = (intval == 0 ? DoorItem.DoorOpenStatus.CLOSED : DoorItem.DoorOpenStatus.OPEN);
+                                d.curDoorOpenStatus = (intval == 0 ? DoorItem.DoorOpenStatus.DOOR_OPEN_STATE_CLOSED : DoorItem.DoorOpenStatus.DOOR_OPEN_STATE_OPEN);
                             }
                         }
                     }
