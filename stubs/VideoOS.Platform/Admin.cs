@@ -57,14 +57,6 @@ namespace VideoOS.Platform.Admin
 
     public abstract class ItemManager
     {
-        public virtual void Init()
-        {
-        }
-
-        public virtual void Close()
-        {
-        }
-
         public abstract Item GetItem(FQID fqid);
 
         public virtual UserControl GenerateDetailUserControl()

@@ -55,15 +55,6 @@ namespace VideoOS.Platform
             }
         }
 
-        public Item GetItemConfiguration(Guid pluginId, Guid kind, Guid objectId)
-        {
-            lock (_items)
-            {
-                Stored stored = _items.FirstOrDefault(s => s.PluginId == pluginId && s.Item.FQID.Kind == kind && s.Item.FQID.ObjectId == objectId);
-                return stored == null ? null : Copy(stored.Item);
-            }
-        }
-
         /// <summary>
         /// Items of that kind; with a parent item only those whose parent id is its object id.
         /// </summary>

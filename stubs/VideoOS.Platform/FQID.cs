@@ -6,9 +6,7 @@ namespace VideoOS.Platform
 {
     public enum FolderType
     {
-        No,
-        SystemDefined,
-        UserDefined
+        No
     }
 
     public class FQID

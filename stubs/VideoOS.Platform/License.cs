@@ -34,7 +34,6 @@ namespace VideoOS.Platform.License
         public Guid PluginId { get; set; }
         public string Name { get; set; }
         public DateTime Expire { get; set; }
-        public bool TrialMode { get; set; }
         public List<LicenseItem> Items { get; set; } = new List<LicenseItem>();
 
         public LicenseItem GetConfiguredLicenseItem(string itemId)

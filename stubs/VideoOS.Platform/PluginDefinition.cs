@@ -19,8 +19,6 @@ namespace VideoOS.Platform
 
     public enum ItemsAllowed
     {
-        None,
-        One,
         Many
     }
 
