@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using SPCMipPlugin.Background;
 using Xunit;
 
@@ -44,12 +43,7 @@ namespace SPCMipPlugin.Tests
         private void Connect()
         {
             Assert.Equal("OK" + Environment.NewLine, broker.Connect());
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (!broker.IsConnected)
-            {
-                Assert.True(DateTime.UtcNow < until, "the panel did not connect");
-                Thread.Sleep(200);
-            }
+            ConnectedPanelTests.WaitFor(() => broker.IsConnected, "the panel link");
         }
 
         [Fact]
