@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using ComLib;
 using SPCIntegration;
 using SPCIntegration.SPCManager;
 using Xunit;
@@ -98,6 +100,38 @@ namespace SPCLink.Tests
 
                 client.Close();
                 Assert.True(SpinWait.SpinUntil(() => link.Ask("SPC.C.PANEL.POLL") == "NOK", 10000));
+            }
+        }
+
+        /// <summary>
+        /// An accepted connection whose idle timeout is set after construction is closed once it
+        /// has been idle that long.
+        /// </summary>
+        [Fact]
+        public void PanelLink_IdleTimeoutSetLaterClosesTheConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                var channel = new IdleChannel(listener.AcceptSocket()) { IdleTimeoutInSeconds = 1 };
+                listener.Stop();
+                client.ReceiveTimeout = 10000;
+                var read = Task.Run(() => client.GetStream().Read(new byte[1], 0, 1));
+                bool closed = SpinWait.SpinUntil(() => { GeneralIOList.Instance.DoIO(); return read.IsCompleted; }, 5000);
+                channel.Stop();
+                Assert.True(closed, "the idle connection was not closed");
+                Assert.Equal(0, read.Result);
+            }
+        }
+
+        class IdleChannel : GeneralTcpInSystem
+        {
+            public IdleChannel(Socket sock) : base("idle", new GeneralTcpListenData { AcceptedSock = sock })
+            {
+                IO.IOData.SpecificData = new GeneralTcpInData { ReadData = new byte[16] };
+                IO.RequestConnect();
             }
         }
 

@@ -9,7 +9,24 @@ namespace ComLib
         public const int CONSTIdleTimeoutInSeconds = -1;
         #endregion
 
-        public int IdleTimeoutInSeconds { set; get; } = CONSTIdleTimeoutInSeconds;
+        private int mIdleTimeoutInSeconds = CONSTIdleTimeoutInSeconds;
+        public int IdleTimeoutInSeconds
+        {
+            set
+            {
+                mIdleTimeoutInSeconds = value;
+                // IO is still null while the constructor runs, so the constructor copies the value
+                // itself; afterwards every new value is forwarded to the I/O object.
+                if (IO != null)
+                {
+                    IO.IdleTimeoutInSeconds = value;
+                }
+            }
+            get
+            {
+                return mIdleTimeoutInSeconds;
+            }
+        }
 
         /// <summary>
         /// Takes over a socket that the listener has already accepted and registers it for polling
@@ -21,8 +38,7 @@ namespace ComLib
             IO = new GeneralTcpInIO(this);
             IO.Sock = GeneralTcpListenDataIn.AcceptedSock;
             // This reads the property's default value, because an initializer cannot have run with
-            // a different value yet. Setting the property after construction does not reach the
-            // I/O object.
+            // a different value yet. A value set after construction goes through the setter.
             IO.IdleTimeoutInSeconds = IdleTimeoutInSeconds;
             GeneralIOList.Instance.Add(IO);
         }
