@@ -135,8 +135,8 @@ namespace SPCPanel
         {
             var header = new XElement("FLEXML",
                 new XAttribute("XML_COMPRESS", "0"),
-                new XAttribute("XML_CLEN", xml.Length),
-                new XAttribute("XML_LEN", xml.Length),
+                new XAttribute("XML_CLEN", Encoding.UTF8.GetByteCount(xml)),
+                new XAttribute("XML_LEN", Encoding.UTF8.GetByteCount(xml)),
                 new XAttribute("XML_CRC", Crc(xml)),
                 new XAttribute("BIN_LEN", 0),
                 new XAttribute("BIN_CRC", 0));
@@ -153,7 +153,7 @@ namespace SPCPanel
 
         private static string Crc(string xml)
         {
-            return System.IO.Hashing.Crc32.HashToUInt32(Encoding.ASCII.GetBytes(xml)).ToString();
+            return System.IO.Hashing.Crc32.HashToUInt32(Encoding.UTF8.GetBytes(xml)).ToString();
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using SPCIntegration;
 
 namespace ComLib
 {
@@ -180,12 +181,14 @@ namespace ComLib
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        SPCTrace.TraceDebug("DoIO select failed : " + ex.Message);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    SPCTrace.TraceDebug("DoIO scheduling failed : " + ex.Message);
                 }
             }
         }

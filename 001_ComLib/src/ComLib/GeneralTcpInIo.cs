@@ -126,16 +126,20 @@ namespace ComLib
             {
                 SetLastCommunication();
                 // Shutdown comes first so both directions are ended before the disconnect and
-                // close. Any exception in this sequence reports the close as failed.
+                // close. Any exception in this sequence reports the close as failed; the socket is
+                // closed either way.
                 this.Sock.Shutdown(SocketShutdown.Both);
                 this.Sock.Disconnect(false);
-                this.Sock.Close();
                 return EnumIoReturn.IO_RETURN_OK;
             }
             catch (Exception e)
             {
                 IOData.AddError(e);
                 return EnumIoReturn.IO_RETURN_NOK;
+            }
+            finally
+            {
+                this.Sock.Close();
             }
         }
 

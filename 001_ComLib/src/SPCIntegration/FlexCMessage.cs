@@ -58,7 +58,7 @@ namespace SPCIntegration
                 int end2 = Array.IndexOf(plain, (byte)0, end1 + 1);
                 XElement header = XElement.Parse(Encoding.UTF8.GetString(plain, 0, end1));
                 string xml = Encoding.UTF8.GetString(plain, end1 + 1, end2 - end1 - 1);
-                if (header.Attribute("XML_CRC").Value != Crc32.Compute(Encoding.ASCII.GetBytes(xml)).ToString())
+                if (header.Attribute("XML_CRC").Value != Crc32.Compute(Encoding.UTF8.GetBytes(xml)).ToString())
                 {
                     SPCTrace.TraceDebug("Frame dropped, bad XML_CRC : " + xml);
                     return null;

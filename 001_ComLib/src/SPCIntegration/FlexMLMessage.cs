@@ -45,12 +45,11 @@ namespace SPCIntegration
         /// </summary>
         public string GenerateXMLHeader(string xml)
         {
-            // This is a character count, not a byte count. It matches the byte length only while
-            // the payload is single-byte text.
-            var xmlstrlen = xml.Length;
-            // The CRC is computed over the ASCII bytes of the exact string passed in. Any later
-            // change to that string's formatting would invalidate it.
-            var crc = Crc32.Compute(Encoding.ASCII.GetBytes(xml));
+            // Length and CRC describe the UTF-8 bytes of the exact string passed in, as CmdBuffer
+            // sends them. Any later change to that string's formatting would invalidate them.
+            var xmlBytes = Encoding.UTF8.GetBytes(xml);
+            var xmlstrlen = xmlBytes.Length;
+            var crc = Crc32.Compute(xmlBytes);
             XDocument header = new XDocument(
                 new XElement("FLEXML",
                 new XAttribute("XML_COMPRESS", "0"),

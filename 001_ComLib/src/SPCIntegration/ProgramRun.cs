@@ -70,9 +70,9 @@ namespace SPCIntegration
                         if (answ.Length > 0 && ((answ.Length + Environment.NewLine.Length) % 1024 == 0))
                             answ += Environment.NewLine;
                         
-                        // The same rule is applied to the UTF-8 byte count, because multi-byte
-                        // characters make it differ from the character count.
-                        if (answ.Length > 0 && ((Encoding.UTF8.GetByteCount(answ) + Environment.NewLine.Length) % 1024 == 0))
+                        // The same rule is applied to the byte count in the pipe's encoding, because
+                        // multi-byte characters make it differ from the character count.
+                        if (answ.Length > 0 && ((SPCEncoding.GetByteCount(answ) + Environment.NewLine.Length) % 1024 == 0))
                             answ += Environment.NewLine;
                         
 
@@ -84,9 +84,9 @@ namespace SPCIntegration
                         }
                         else
                         {
-                            // answ always ends with a newline, so this branch runs for every
-                            // GETEVENT.
-                            if (!string.IsNullOrEmpty(answ))
+                            // answ always ends with a newline, so only an answer with more than
+                            // newlines is traced.
+                            if (!string.IsNullOrWhiteSpace(answ))
                             {
                                 SPCTrace.TraceDebug("RCV: " + temp);
                                 SPCTrace.TraceDebug("SND: " + answ);
