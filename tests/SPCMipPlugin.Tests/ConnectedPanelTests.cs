@@ -204,6 +204,37 @@ namespace SPCMipPlugin.Tests
             Assert.Equal(MetaConfig.IconID("SPCPanel-0"), panel.MapIconKey);
         }
 
+        /// <summary>
+        /// A connector stopped and started again before its thread has ended: the old thread ends
+        /// and the connector comes back online (the scan timer would restart it just the same).
+        /// </summary>
+        [Fact]
+        public void ConnectorRestartedWhileStoppingEndsTheOldThread()
+        {
+            var simul = NewPanel(FreePort(), "SIMUL");
+            simul.Name = "Restarted";
+            Configuration.Instance.SaveItemConfiguration(SPCMipPluginConfiguration.SPCMipPluginId, simul);
+            WaitFor(() => SPCMipPluginDefinition.SPC_PanelItemMgr.IsPanelConnected(simul.FQID), "the simulated panel online");
+            var connector = SPCMipBackgroundplugin.GetConnector(simul.FQID.ObjectId);
+            int stateMark = fx.States.Count;
+            var console = Console.Out;
+            var log = new StringWriter();
+            var synced = TextWriter.Synchronized(log);
+            Console.SetOut(synced);
+            try
+            {
+                connector.Stop();
+                connector.Start();
+                WaitFor(() => { lock (synced) return log.ToString().Contains("[Restarted] Panel Thread Stopped"); }, "the old connection thread to end");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            WaitFor(() => fx.States.Skip(stateMark).Where(st => st.Item1 == simul.FQID.ObjectId).Select(st => st.Item2)
+                .SkipWhile(st => st != PanelItem.PanelStatus.PANEL_STATUS_OFFLINE).Contains(PanelItem.PanelStatus.PANEL_STATUS_OK), "the simulated panel back online");
+        }
+
         [Fact]
         public void ConfigurationLoadSavesItemsAndDeletesThoseGoneFromThePanel()
         {

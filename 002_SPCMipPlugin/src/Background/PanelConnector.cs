@@ -39,6 +39,11 @@ namespace SPCMipPlugin.Background
 
         private SPCBroker spc;
 
+        /// <summary>
+        /// The last connection thread started; a new one waits for it to end.
+        /// </summary>
+        private Thread connectionThread;
+
 
         private String spcAddress;
 
@@ -126,10 +131,14 @@ namespace SPCMipPlugin.Background
                     // the configuration can trigger an invocation
                     starting = true;
                     TracePanelError("Panel Start Thread");
-                    var ts = new ThreadStart(ConnectionThread);
+                    // After a Stop the previous thread may still be sleeping or mid-loop; the new
+                    // one takes over spc and the queue only once that thread has ended.
+                    var previous = connectionThread;
+                    var ts = new ThreadStart(() => { previous?.Join(); ConnectionThread(); });
 
                     var t = new Thread(ts);
                     t.IsBackground = true;
+                    connectionThread = t;
                     t.Start();
                 }
             }
@@ -666,10 +675,12 @@ namespace SPCMipPlugin.Background
                 ev = spc.DoCmd("SPC.C.PANEL.GETEVENT");
                 stateUpdateNeeded = true;
             }
-            if (!string.IsNullOrEmpty(eventToSimulate))
+            // Taken and cleared in one step, so an event simulated while this one is handled
+            // waits for the next poll.
+            var simulated = Interlocked.Exchange(ref eventToSimulate, "");
+            if (!string.IsNullOrEmpty(simulated))
             {
-                HandleEvent(eventToSimulate, null);
-                eventToSimulate = "";
+                HandleEvent(simulated, null);
             }
         }
 

@@ -74,7 +74,10 @@ namespace SPCMipPlugin.Utility
         public static System.Drawing.Image GetIconImage(string iconName)
         {
             // Throws if iconName is unknown; GetIcon returns null instead.
-            return new Icon(AllIcons[iconName], new Size(16, 16)).ToBitmap();
+            using (var icon = new Icon(AllIcons[iconName], new Size(16, 16)))
+            {
+                return icon.ToBitmap();
+            }
         }
 
         public static Icon GetIcon(string iconName)
