@@ -84,8 +84,8 @@ namespace SPCIntegration
                         }
                         else
                         {
-                            // answ always ends with a newline, so only an answer with more than
-                            // newlines is traced.
+                            // answ always ends with a newline, so an empty answer is whitespace
+                            // only; just a pending event is traced.
                             if (!string.IsNullOrWhiteSpace(answ))
                             {
                                 SPCTrace.TraceDebug("RCV: " + temp);
