@@ -21,9 +21,7 @@ namespace ComLib
             int flagsint = (int)((Object)flags);
             int flagint = (int)((Object)flag);
 
-            Boolean res = ((flagsint & flagint) != 0);
-            
-            return res;
+            return (flagsint & flagint) != 0;
         }
 
         public static void Set<T>(ref T flags, T flag) where T: struct

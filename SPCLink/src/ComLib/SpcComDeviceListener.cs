@@ -22,13 +22,13 @@ namespace ComLib
             // Only one wait channel is allowed, so every new connection replaces the one before
             // it.
             this.WaitChannels.MaxWaitChannel = 1;
-            this.IO.IdleTimeoutInSeconds = -1;
+            this.IO.IdleTimeoutInSeconds = CONSTIdleTimeoutInSeconds;
         }
         public SpcComDeviceListener(string NameIn, string PortIn) : base(NameIn, PortIn)
         {
             this.WaitChannels = new WaitChannelList(this);
             this.WaitChannels.MaxWaitChannel = 1;
-            this.IO.IdleTimeoutInSeconds = -1;
+            this.IO.IdleTimeoutInSeconds = CONSTIdleTimeoutInSeconds;
         }
         public override void OnScheduling()
         {
@@ -91,7 +91,7 @@ namespace ComLib
         {
 
             private const int CONSTDefaultMaxWaitChannel = 1;
-            private readonly SpcComDeviceListener DemoComDeviceListener;
+            private readonly SpcComDeviceListener ComDeviceListener;
             public int MaxWaitChannel { get; set; } = CONSTDefaultMaxWaitChannel;
 
             private readonly List<SpcComDeviceListenerWaitChannel> List = new List<SpcComDeviceListenerWaitChannel>();
@@ -99,7 +99,7 @@ namespace ComLib
 
             public WaitChannelList(SpcComDeviceListener ComListenerIn)
             {
-                this.DemoComDeviceListener = ComListenerIn;
+                this.ComDeviceListener = ComListenerIn;
             }
             public void DeleteWaitChannel(SpcComDeviceListenerWaitChannel WaitChannelIn)
             {

@@ -83,7 +83,6 @@ namespace SPCIntegration
             get
             {
                 var dataBuffer = Encoding.UTF8.GetBytes(string.Format("{0}\0{1}\0", GenerateXMLHeader(), XMLString));
-                var buflen = dataBuffer.Length;
                 // Integer division rounds up to the next multiple of 16. A length that is already
                 // a multiple of 16 gets no padding.
                 byte[] buf = new byte[((dataBuffer.Length + 16 - 1) / 16 * 16)];
@@ -170,7 +169,7 @@ namespace SPCIntegration
         {
             // Takes the local name of the first element under FLEXML_CMD. If there is no command
             // element, FirstOrDefault yields null and this throws.
-            var cmd = (from xml2 in xmlData.Descendants("FLEXML_CMD") select xml2).Descendants().FirstOrDefault().Name.LocalName;
+            var cmd = xmlData.Descendants("FLEXML_CMD").Descendants().FirstOrDefault().Name.LocalName;
             this.xmlReplyData = new XDocument(
                new XElement("FLEXML_REPLY",
                new XAttribute("VER", "1.0"),
@@ -322,7 +321,7 @@ namespace SPCIntegration
             // The detail element goes under the REPLY_ element, which is where GetDetails looks
             // for it.
             if (content != null)
-                (from xml2 in xmlReplyData.Descendants("FLEXML_REPLY") select xml2).Descendants().FirstOrDefault().Add(content);
+                xmlReplyData.Descendants("FLEXML_REPLY").Descendants().FirstOrDefault().Add(content);
         }
 
         public string GenerateXMLHeaderReply()
@@ -346,7 +345,6 @@ namespace SPCIntegration
             get
             {
                 var dataBuffer = Encoding.UTF8.GetBytes(string.Format("{0}\0{1}\0", GenerateXMLHeaderReply(), XMLReply));
-                var buflen = dataBuffer.Length;
                 byte[] buf = new byte[((dataBuffer.Length + 16 - 1) / 16 * 16)];
                 new Random().NextBytes(buf);
                 Buffer.BlockCopy(dataBuffer, 0, buf, 0, dataBuffer.Length);

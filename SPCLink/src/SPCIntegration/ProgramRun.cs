@@ -18,7 +18,7 @@ namespace SPCIntegration
         {
             if (args.Length >= 2)
             {
-                Main2(args);
+                RunPipes(args);
                 return;
             }
         }
@@ -27,7 +27,7 @@ namespace SPCIntegration
         /// args[0] is the inbound pipe handle and args[1] is the outbound handle. If args[2] is
         /// "utf8", UTF-8 is used for both pipes; otherwise the system default encoding is used.
         /// </summary>
-        static void Main2(string[] args)
+        static void RunPipes(string[] args)
         {
             SPCTrace.TraceDebug("starting... " + typeof(ProgramRun).Assembly.GetName().Version?.ToString());
             try
@@ -44,24 +44,24 @@ namespace SPCIntegration
                 ComLib.GeneralCore.Instance.Start();
                 //**** End start the ComLib
 
-                using (PipeStream pipeClient = new AnonymousPipeClientStream(PipeDirection.In, args[0]))
-                using (PipeStream pipeClient2 = new AnonymousPipeClientStream(PipeDirection.Out, args[1]))
-                using (StreamReader sr = new StreamReader(pipeClient,SPCEncoding))
-                using (StreamWriter sw = new StreamWriter(pipeClient2, SPCEncoding))
+                using (PipeStream pipeIn = new AnonymousPipeClientStream(PipeDirection.In, args[0]))
+                using (PipeStream pipeOut = new AnonymousPipeClientStream(PipeDirection.Out, args[1]))
+                using (StreamReader sr = new StreamReader(pipeIn,SPCEncoding))
+                using (StreamWriter sw = new StreamWriter(pipeOut, SPCEncoding))
                 {
                     // AutoFlush sends each reply immediately instead of leaving it in the writer
                     // buffer.
                     sw.AutoFlush = true;
-                    string temp;
+                    string cmd;
                     // ReadLine returns null once the host closes its end, which ends the loop.
-                    while ((temp = sr.ReadLine()) != null)
+                    while ((cmd = sr.ReadLine()) != null)
                     {
                         // GETEVENT is polled repeatedly, so it is only traced when it returns
                         // something.
-                        if (temp != "SPC.C.PANEL.GETEVENT")
-                            SPCTrace.TraceDebug("RCV: " + temp);
+                        if (cmd != "SPC.C.PANEL.GETEVENT")
+                            SPCTrace.TraceDebug("RCV: " + cmd);
                         
-                        var answ = SPCManager.Panel.ParseCmd(temp);
+                        var answ = SPCManager.Panel.ParseCmd(cmd);
                         answ += Environment.NewLine;
                         // The check adds the newline that WriteLine appends. If the total lands on
                         // a multiple of 1024, one more newline is added so it does not. For
@@ -78,7 +78,7 @@ namespace SPCIntegration
 
                         sw.WriteLine(answ);
 
-                        if (temp != "SPC.C.PANEL.GETEVENT")
+                        if (cmd != "SPC.C.PANEL.GETEVENT")
                         {
                             SPCTrace.TraceDebug("SND: " + answ);
                         }
@@ -88,7 +88,7 @@ namespace SPCIntegration
                             // only; just a pending event is traced.
                             if (!string.IsNullOrWhiteSpace(answ))
                             {
-                                SPCTrace.TraceDebug("RCV: " + temp);
+                                SPCTrace.TraceDebug("RCV: " + cmd);
                                 SPCTrace.TraceDebug("SND: " + answ);
                             }
                         }
@@ -96,7 +96,7 @@ namespace SPCIntegration
                         // This blocks until the host has read the reply, so replies are not
                         // written ahead of the reader. It exists only on Windows.
                         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                            pipeClient2.WaitForPipeDrain();
+                            pipeOut.WaitForPipeDrain();
                     }
                     SPCTrace.TraceDebug("[CLIENT] receveived nothing");
                 }

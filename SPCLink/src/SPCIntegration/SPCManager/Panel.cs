@@ -47,20 +47,20 @@ namespace SPCIntegration.SPCManager
         /// </summary>
         public static String ParseCmd(String cmd)
         {
-            String panelPrevix = "SPC.C.PANEL.";
-            String areaPrevix = "SPC.C.AREA.";
-            String zonePrevix = "SPC.C.ZONE.";
-            String outputPrevix = "SPC.C.OUTPUT.";
-            String doorPrevix = "SPC.C.DOOR.";
+            String panelPrefix = "SPC.C.PANEL.";
+            String areaPrefix = "SPC.C.AREA.";
+            String zonePrefix = "SPC.C.ZONE.";
+            String outputPrefix = "SPC.C.OUTPUT.";
+            String doorPrefix = "SPC.C.DOOR.";
 
-            if (cmd.StartsWith(panelPrevix, StringComparison.InvariantCultureIgnoreCase))
+            if (cmd.StartsWith(panelPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
-                var subcmd = cmd.Substring(panelPrevix.Length);
+                var subcmd = cmd.Substring(panelPrefix.Length);
                 return Instance.ParsePanelCommand(subcmd);
             }
-            else if (cmd.StartsWith(areaPrevix, StringComparison.InvariantCultureIgnoreCase))
+            else if (cmd.StartsWith(areaPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
-                var res = ParseParts(cmd.Substring(areaPrevix.Length));
+                var res = ParseParts(cmd.Substring(areaPrefix.Length));
 
                 Area area = new Area(res.ID, Instance);
                 // A freshly constructed object is never null, so the "not found" reply below never
@@ -72,9 +72,9 @@ namespace SPCIntegration.SPCManager
                 return "FATAL: AREA not found";
 
             }
-            else if (cmd.StartsWith(zonePrevix, StringComparison.InvariantCultureIgnoreCase))
+            else if (cmd.StartsWith(zonePrefix, StringComparison.InvariantCultureIgnoreCase))
             {
-                var res = ParseParts(cmd.Substring(zonePrevix.Length));
+                var res = ParseParts(cmd.Substring(zonePrefix.Length));
 
                 Zone zone = new Zone(res.ID, Instance);
                 if (zone != null)
@@ -84,9 +84,9 @@ namespace SPCIntegration.SPCManager
                 return "FATAL: ZONE not found";
 
             }
-            else if (cmd.StartsWith(outputPrevix, StringComparison.InvariantCultureIgnoreCase))
+            else if (cmd.StartsWith(outputPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
-                var res = ParseParts(cmd.Substring(outputPrevix.Length));
+                var res = ParseParts(cmd.Substring(outputPrefix.Length));
                 Output output = new Output(res.ID, Instance);
                 if (output != null)
                 {
@@ -94,9 +94,9 @@ namespace SPCIntegration.SPCManager
                 }
                 return "FATAL: OUTPUT not found";
             }
-            else if (cmd.StartsWith(doorPrevix, StringComparison.InvariantCultureIgnoreCase))
+            else if (cmd.StartsWith(doorPrefix, StringComparison.InvariantCultureIgnoreCase))
             {
-                var res = ParseParts(cmd.Substring(doorPrevix.Length));
+                var res = ParseParts(cmd.Substring(doorPrefix.Length));
 
                 Door door = new Door(res.ID, Instance);
                 if (door != null)
@@ -406,12 +406,12 @@ namespace SPCIntegration.SPCManager
                     // nested elements deeper down would also be treated as entities.
                     var x = reply.xmlData.Element("FLEXML_REPLY").Descendants().First().Descendants();
                     //foreach element
-                    foreach (var area in x)
+                    foreach (var element in x)
                     {
                         //format attributes
 
-                        var id = area.Attribute(entity + "_ID").Value;
-                        foreach (var attr in area.Attributes())
+                        var id = element.Attribute(entity + "_ID").Value;
+                        foreach (var attr in element.Attributes())
                         {
                             t.AppendLine(String.Format("{3}.{0}.{1}={2}", id, attr.Name, attr.Value, name));
                         }
@@ -421,7 +421,7 @@ namespace SPCIntegration.SPCManager
                             {
                                 // Defaults are added only for attributes that are absent, so a
                                 // value the panel sends is never overwritten.
-                                if (area.Attribute(key) == null)
+                                if (element.Attribute(key) == null)
                                 {
                                     t.AppendLine(String.Format("{3}.{0}.{1}={2}", id, key, defaults[key], name));
                                 }
@@ -520,14 +520,14 @@ namespace SPCIntegration.SPCManager
             string[] parts2 = parts1[1].Split('.');
 
             String alertId = parts2[2];
-            String mgType = parts2[0];
-            String mgId = parts2[1];
+            String groupType = parts2[0];
+            String groupId = parts2[1];
 
             // construct the message and send
             FlexMLMessage msg = new FlexMLMessage("CMD_ALERT_CONTROL", userName, userPwd);
             msg.AddCommandAttribute("ALERT_ID", alertId);
-            msg.AddCommandAttribute("ALERT_GROUP_TYPE", mgType);
-            msg.AddCommandAttribute("ALERT_GROUP_ID", mgId);
+            msg.AddCommandAttribute("ALERT_GROUP_TYPE", groupType);
+            msg.AddCommandAttribute("ALERT_GROUP_ID", groupId);
             // Action code 4 is the reset action sent with CMD_ALERT_CONTROL.
             msg.AddCommandAttribute("ACTION", "4");
             return GenericCmd("PANEL.RESETALERT", msg);
@@ -608,7 +608,6 @@ namespace SPCIntegration.SPCManager
         /// </summary>
         public String GetAtsLog()
         {
-            String s = "";
             // construct the message and send
             FlexMLMessage msg = new FlexMLMessage("CMD_GET_FLEXC_ATS_EVENT_LOG", userName, userPwd);
             msg.AddCommandAttribute("ATS_ID", "2");
@@ -617,7 +616,7 @@ namespace SPCIntegration.SPCManager
             {
                 return t.XMLString;
             }
-            return s;
+            return "";
         }
 
         /// <summary>
