@@ -30,7 +30,7 @@ namespace SPCMipPlugin
         internal static string SIMUL_EVENT = "SPCCONFIG.SIMUL";
 
         private ActionManager _actionManager = null;
-        private UserControl _treeNodeInofUserControl;
+        private UserControl _treeNodeInfoUserControl;
         private List<ItemNode> _itemNodes;
         private List<BackgroundPlugin> _backgroundPlugins;
 
@@ -310,8 +310,8 @@ namespace SPCMipPlugin
         public override UserControl GenerateUserControl()
         {
             // A new HelpPage is built on every call, and the field keeps only the latest one.
-            _treeNodeInofUserControl = new HelpPage();
-            return _treeNodeInofUserControl;
+            _treeNodeInfoUserControl = new HelpPage();
+            return _treeNodeInfoUserControl;
         }
 
         public override ActionManager ActionManager

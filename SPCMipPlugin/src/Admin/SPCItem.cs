@@ -461,7 +461,7 @@ namespace SPCMipPlugin.Admin
                 if (outputItem == null)
                 {
                     Utility.PluginTrace.Trace("ContextMenu : OUTPUT NULL!!");
-                    // Output not foud
+                    // Output not found
                     return context;
                 }
 
@@ -469,7 +469,7 @@ namespace SPCMipPlugin.Admin
                 if (panelItem == null)
                 {
                     Utility.PluginTrace.Trace("ContextMenu : PANEL NULL!!");
-                    // Panel not foud
+                    // Panel not found
                     return context;
                 }
 
@@ -606,7 +606,7 @@ namespace SPCMipPlugin.Admin
                 if (doorItem == null)
                 {
                     Utility.PluginTrace.Trace("ContextMenu : DOOR NULL!!");
-                    // Door not foud
+                    // Door not found
                     return context;
                 }
 
@@ -614,7 +614,7 @@ namespace SPCMipPlugin.Admin
                 if (panelItem == null)
                 {
                     Utility.PluginTrace.Trace("ContextMenu : PANEL NULL!!");
-                    // Panel not foud
+                    // Panel not found
                     return context;
                 }
 

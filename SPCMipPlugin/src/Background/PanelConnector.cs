@@ -182,7 +182,7 @@ namespace SPCMipPlugin.Background
             var outputs = new Dictionary<int, OutputItem>();
             // Maps zone ID to its current input value. Door rows use it to work out open or
             // closed, so zone rows must come before door rows in the list.
-            var mgInputs = new Dictionary<int, int>();
+            var zoneInputs = new Dictionary<int, int>();
             TracePanel("ConfigPanel Areas");
             foreach (var ar in areaMgr.GetItems(panel))
             {
@@ -356,7 +356,7 @@ namespace SPCMipPlugin.Background
                     {
                         zo.currentInput = int.Parse(confArr[11]);
                         // A repeated zone ID in the list makes Add throw and aborts the pass.
-                        mgInputs.Add(zoneId, zo.currentInput);
+                        zoneInputs.Add(zoneId, zo.currentInput);
                     }
                     if (confArr.Length > 12)
                     {
@@ -407,11 +407,11 @@ namespace SPCMipPlugin.Background
                         // Field 8 refers to a zone ID, the zone whose input reflects the door
                         // contact. 0 or lower means no contact is linked. Input 0 means closed;
                         // any other value means open.
-                        int mgId = int.Parse(confArr[8]);
-                        if (mgId > 0)
+                        int contactZoneId = int.Parse(confArr[8]);
+                        if (contactZoneId > 0)
                         {
                             int intval = 0;
-                            if (mgInputs.TryGetValue(mgId, out intval))
+                            if (zoneInputs.TryGetValue(contactZoneId, out intval))
                             {
                                 d.curDoorOpenStatus = (intval == 0 ? DoorItem.DoorOpenStatus.DOOR_OPEN_STATE_CLOSED : DoorItem.DoorOpenStatus.DOOR_OPEN_STATE_OPEN);
                             }
@@ -454,8 +454,7 @@ namespace SPCMipPlugin.Background
 
                     outp.ID = outputId;
                     outp.Name = confArr[2];
-                    var av = (OutputItem.OutputStatus)int.Parse(confArr[3]);
-                    outp.currentStatus = av;
+                    outp.currentStatus = (OutputItem.OutputStatus)int.Parse(confArr[3]);
 
                     if (!mustSave)
                     {
@@ -518,7 +517,7 @@ namespace SPCMipPlugin.Background
                 return;
             }
             var idt = evv[0];
-            var instId = evv[1]; ;
+            var instId = evv[1];
 
             // if we have mapped it to Event - try and find matching instance and update event
             if (MetaConfig.allEventTrans.ContainsKey(idt))
@@ -819,7 +818,7 @@ namespace SPCMipPlugin.Background
                                 continue;
                             }
                         }
-                        // First time connection   or  comming back from dissapear
+                        // First time connection   or  coming back after disappearing
                         if (panel.currentStatus == PanelItem.PanelStatus.PANEL_STATUS_OFFLINE)
                         {
                             ChangeConState(PanelItem.PanelStatus.PANEL_STATUS_OFFLINE_CONF);
@@ -863,7 +862,7 @@ namespace SPCMipPlugin.Background
                             }
                         }
 
-                        // retreive  events
+                        // retrieve events
                         ProcessEvents();
                         String cmd;
                         // Peek, then dequeue only on success, so a rejected command stays first in
@@ -961,13 +960,13 @@ namespace SPCMipPlugin.Background
             TracePanel("Panel Status - " + status);
             if (!string.IsNullOrEmpty(status) && status != Environment.NewLine && !status.StartsWith("ERROR"))
             {
-                foreach (var alert in status.Split(new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var line in status.Split(new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var av = alert.Split('=');
+                    var av = line.Split('=');
                     var lab = av[0];
                     var txt = av[1];
                     // This exact status line sets OFFLINE_CONF.
-                    if (alert == "SPC.R.PANEL.GETSTATUS.RESULT=54")
+                    if (line == "SPC.R.PANEL.GETSTATUS.RESULT=54")
                     {
                         ChangeConState(PanelItem.PanelStatus.PANEL_STATUS_OFFLINE_CONF);
                     }

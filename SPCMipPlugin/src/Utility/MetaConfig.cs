@@ -163,15 +163,15 @@ namespace SPCMipPlugin.Utility
             if (!knownEventGroups.ContainsKey(culture.Name))
             {
                 Collection<EventGroup> eventCollection = new Collection<EventGroup>();
-                foreach (EventGroup var in initialEventGroups)
+                foreach (EventGroup group in initialEventGroups)
                 {
                     eventCollection.Add(new EventGroup()
                     {
-                        ID = var.ID,
-                        Name = getText(var.Name, culture.Name)
+                        ID = group.ID,
+                        Name = getText(group.Name, culture.Name)
                     });
 
-                    string txt = string.Format("NEW EVENT GROUP: {0} / {1} ", var.ID, getText(var.Name, culture.Name));
+                    string txt = string.Format("NEW EVENT GROUP: {0} / {1} ", group.ID, getText(group.Name, culture.Name));
                     PluginTrace.Trace("GetKnownEventGroups - " + txt);
                 }
                 knownEventGroups.Add(culture.Name, eventCollection);
@@ -184,19 +184,19 @@ namespace SPCMipPlugin.Utility
             if (!MetaConfig.knownEventTypes.ContainsKey(culture.Name))
             {
                 Collection<EventType> eventCollection = new Collection<EventType>();
-                foreach (EventType var in initialEventTypes)
+                foreach (EventType type in initialEventTypes)
                 {
                     // A fresh EventType is made per culture so the cached localized messages never
                     // change the initial definitions.
                     eventCollection.Add(new EventType()
                     {
-                        ID = var.ID,
-                        GroupID = var.GroupID,
-                        DefaultSourceKind = var.DefaultSourceKind,
-                        SourceKinds = new List<Guid>() { var.DefaultSourceKind },
-                        Message = getText(var.Message, culture.Name)
+                        ID = type.ID,
+                        GroupID = type.GroupID,
+                        DefaultSourceKind = type.DefaultSourceKind,
+                        SourceKinds = new List<Guid>() { type.DefaultSourceKind },
+                        Message = getText(type.Message, culture.Name)
                     });
-                    string txt = string.Format("NEW EVENT TYPE: {0} / {1} / {2} / {3}",  var.ID, var.GroupID, var.DefaultSourceKind, getText(var.Message, culture.Name));
+                    string txt = string.Format("NEW EVENT TYPE: {0} / {1} / {2} / {3}",  type.ID, type.GroupID, type.DefaultSourceKind, getText(type.Message, culture.Name));
                     PluginTrace.Trace("GetKnownEventTypes - " + txt);
                 }
                 knownEventTypes.Add(culture.Name, eventCollection);

@@ -51,26 +51,26 @@ namespace SPCMipPlugin.Admin.Manager
 		{
 			// Text keys carry a "RULE_" prefix. For example, "AREA_ACT_SET" is looked up as
 			// "RULE_AREA_ACT_SET".
-			var ACT = ("RULE_" + action);
-			var act = SPCMipPlugin.Utility.MetaConfig.getText(ACT);
+			var ruleTextId = "RULE_" + action;
+			var ruleText = SPCMipPlugin.Utility.MetaConfig.getText(ruleTextId);
 			// getText gives the key back unchanged when no text exists for it. Such actions are
 			// left out of the rule list and are never registered.
-			if ( act == ACT )
+			if ( ruleText == ruleTextId )
 				return;
 
 			// The ID comes from the key, so it stays the same on every call. That keeps rule
 			// configurations pointing at the same action.
-			var ID = SPCMipPlugin.Utility.MetaConfig.GenerateID(ACT);
-			PluginTrace.Trace(string.Format("Add Rule Command: {0} - {1} - {2}",ID,action,act));
+			var ID = SPCMipPlugin.Utility.MetaConfig.GenerateID(ruleTextId);
+			PluginTrace.Trace(string.Format("Add Rule Command: {0} - {1} - {2}",ID,action,ruleText));
 			allActions.Add(new ActionDefinition
 			{
 				Id = ID,
 				// use actual system action programmed in the client
 				Name = SPCMipPlugin.Utility.MetaConfig.getText(action),
 				// build the rule action definition text for the operator (short text)
-				SelectionText = act.Replace("{0}", SPCMipPlugin.Utility.MetaConfig.getText(actionType + "_SINGLE")),
-				// build priecise rule action definition text for the operator (for the documentation)
-				DescriptionText = act,
+				SelectionText = ruleText.Replace("{0}", SPCMipPlugin.Utility.MetaConfig.getText(actionType + "_SINGLE")),
+				// build precise rule action definition text for the operator (for the documentation)
+				DescriptionText = ruleText,
 				ActionItemKind = new ActionElement
 				{
 					DefaultText = SPCMipPlugin.Utility.MetaConfig.getText(actionType + "_SINGLE"),
@@ -125,8 +125,8 @@ namespace SPCMipPlugin.Admin.Manager
 
 		/// <summary>
 		/// We have to respond to actions dispatched (driven) by the Rules Engine in the management client (SPCActionRuleEngine)
-		/// Create the SPC panel pass through messaing to SPCMipPlugin by dispatching the equivalent message to the items.
-		/// Conversely, it is the resposibility of the SPCMipPlugin to be aware of the requests and 'do stuff'.
+		/// Create the SPC panel pass through messaging to SPCMipPlugin by dispatching the equivalent message to the items.
+		/// Conversely, it is the responsibility of the SPCMipPlugin to be aware of the requests and 'do stuff'.
 		/// </summary>
 		/// <param name="actionId">unique id of the SPC panel action</param>
 		/// <param name="actionItems">targets to affect</param>
