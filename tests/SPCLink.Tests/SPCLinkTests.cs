@@ -14,7 +14,7 @@ using Xunit;
 namespace SPCLink.Tests
 {
     /// <summary>
-    /// SPCLink.exe run as a program (jobs 1, 2, 3, 14).
+    /// SPCLink.exe run as a program.
     /// </summary>
     public class ProgramTests
     {
@@ -166,7 +166,7 @@ namespace SPCLink.Tests
     }
 
     /// <summary>
-    /// Panel.ParseCmd in this process, linked to SPCPanel.exe (jobs 3-13).
+    /// Panel.ParseCmd in this process, linked to SPCPanel.exe.
     /// </summary>
     public class PanelTests : IClassFixture<PanelFixture>
     {

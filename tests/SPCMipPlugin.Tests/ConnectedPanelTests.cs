@@ -108,8 +108,9 @@ namespace SPCMipPlugin.Tests
     }
 
     /// <summary>
-    /// Jobs 19-24 against one connected panel stand-in. Each test leaves the items it changes as it
-    /// found them; the tests share no item whose state they change.
+    /// Connector, configuration sync, alerts, events, rule actions and map menus against one connected
+    /// panel stand-in. Each test leaves the items it changes as it found them; the tests share no
+    /// item whose state they change.
     /// </summary>
     public class ConnectedPanelTests : IClassFixture<PanelFixture>
     {

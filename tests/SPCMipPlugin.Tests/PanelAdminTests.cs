@@ -13,7 +13,7 @@ using Xunit;
 namespace SPCMipPlugin.Tests
 {
     /// <summary>
-    /// Job 18: the panel detail page as the host drives it through the panel manager.
+    /// The panel detail page as the host drives it through the panel manager.
     /// </summary>
     public class PanelAdminTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 namespace SPCMipPlugin.Tests
 {
     /// <summary>
-    /// Jobs 15-17: the plug-in as the host loads it, without a panel.
+    /// The plug-in as the host loads it, without a panel.
     /// </summary>
     public class PluginTests
     {
